@@ -104,6 +104,7 @@ namespace plugins
             if (url.StartsWith("https"))
             {
                 ws.ClientCertificates.Add(certificado); // Associa o Certificado ao WebService
+                ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             }
 
             // Chamada do método para Recepcionar Lote RPS
@@ -226,6 +227,7 @@ namespace plugins
                 if (url.StartsWith("https"))
                 {
                     ws.ClientCertificates.Add(certificado); // Associa o Certificado ao WebService
+                    ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
                 }
 
                 // Chamada do método para consultar LoteRps
@@ -308,6 +310,7 @@ namespace plugins
             if (url.StartsWith("https"))
             {
                 ws.ClientCertificates.Add(certificado); // Associa o Certificado ao WebService
+                ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             }
 
             // Chamada do método para consultar Nfse RPS
@@ -372,6 +375,7 @@ namespace plugins
             if (url.StartsWith("https"))
             {
                 ws.ClientCertificates.Add(certificado); // Associa o Certificado ao WebService
+                ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             }
 
             // Chamada do método para consultar Nfse pelo numero
