@@ -115,21 +115,24 @@ namespace servidor_nfse
             Func<Nfse, bool> filtro;
             if (nome == "ConsultarLoteRps")
             {
+                string protocolo = Valor(pedido, "Protocolo");
                 resposta = "ConsultarLoteRpsResposta";
-                procurado = "Protocolo " + Valor(pedido, "Protocolo");
-                filtro = n => n.Protocolo == Valor(pedido, "Protocolo");
+                procurado = "Protocolo " + protocolo;
+                filtro = n => n.Protocolo == protocolo;
             }
             else if (nome == "ConsultarNfsePorRps")
             {
+                string serie = Valor(pedido, "Serie"), numero = Valor(pedido, "Numero");
                 resposta = "ConsultarNfseRpsResposta";
-                procurado = "RPS " + Valor(pedido, "Serie") + "." + Valor(pedido, "Numero");
-                filtro = n => n.Serie == Valor(pedido, "Serie") && n.NumeroRps == Valor(pedido, "Numero");
+                procurado = "RPS " + serie + "." + numero;
+                filtro = n => n.Serie == serie && n.NumeroRps == numero;
             }
             else if (nome == "ConsultarNfse")
             {
+                long sequencia = long.Parse(Valor(pedido, "NumeroNfse"));
                 resposta = "ConsultarNfseResposta";
                 procurado = "NFS-e " + Valor(pedido, "NumeroNfse");
-                filtro = n => n.Sequencia == long.Parse(Valor(pedido, "NumeroNfse"));
+                filtro = n => n.Sequencia == sequencia;
             }
             else
                 throw new InvalidOperationException("Operação desconhecida: " + nome);
