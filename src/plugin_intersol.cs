@@ -172,11 +172,24 @@ namespace plugins
 
                         GravaRetornoConsultarLote(strResposta, strChave );
                     }
+                    else
+                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
+                        "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                        "<ListaMensagemRetorno>" + vResultado + "</ListaMensagemRetorno>" +
+                        "</EnviarLoteRpsResposta>";
 
                 }
             }
 
-            catch { }
+            // A reply without date or protocol, or a rejection that could not be saved in lotes/,
+            // is answered as an error instead of an empty or unsaved response.
+            catch (Exception ex)
+            {
+                resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
+                "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                "<ListaMensagemRetorno><MensagemRetorno><Codigo>9999</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(ex.Message) + "</Mensagem><Correcao>Verificar Log de resposta da prefeitura</Correcao></MensagemRetorno></ListaMensagemRetorno>" +
+                "</EnviarLoteRpsResposta>";
+            }
         }
 
         /* Método para enivar Lote de RPS Sincrono
@@ -701,7 +714,7 @@ namespace plugins
                                 }
 
                             // Veda inscription municipal só para o mesmo município 
-                            if (nfseTomador.Endereco.CodigoMunicipio == rpsInfDeclaracaoPrestacao.Servico.CodigoMunicipio)
+                            if (nfseTomador.IdentificacaoTomador != null && nfseTomador.Endereco.CodigoMunicipio == rpsInfDeclaracaoPrestacao.Servico.CodigoMunicipio)
                                     nfseTomador.IdentificacaoTomador.InscricaoMunicipal = orgTomador.IdentificacaoTomador.InscricaoMunicipal;                                                
 
                         }
@@ -801,14 +814,13 @@ namespace plugins
                 nfseDest.ValoresNfse.BaseCalculoSpecified = false;
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
-                // Each tax is subtracted only when its Specified flag is false, the reverse of how
-                // the outgoing conversion treats these flags.
+                // Each tax is subtracted only when its Specified flag is set.
                 nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos
-                                - (nfseOrig.Servico.Valores.ValorPisSpecified ? 0 : nfseOrig.Servico.Valores.ValorPis)
-                                - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrig.Servico.Valores.ValorCofins)
-                                - (nfseOrig.Servico.Valores.ValorInssSpecified ? 0 : nfseOrig.Servico.Valores.ValorInss)
-                                - (nfseOrig.Servico.Valores.ValorIrSpecified ? 0 : nfseOrig.Servico.Valores.ValorIr)
-                                - (nfseOrig.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrig.Servico.Valores.ValorCsll);
+                                - (nfseOrig.Servico.Valores.ValorPisSpecified ? nfseOrig.Servico.Valores.ValorPis : 0)
+                                - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? nfseOrig.Servico.Valores.ValorCofins : 0)
+                                - (nfseOrig.Servico.Valores.ValorInssSpecified ? nfseOrig.Servico.Valores.ValorInss : 0)
+                                - (nfseOrig.Servico.Valores.ValorIrSpecified ? nfseOrig.Servico.Valores.ValorIr : 0)
+                                - (nfseOrig.Servico.Valores.ValorCsllSpecified ? nfseOrig.Servico.Valores.ValorCsll : 0);
             }
             nfseDest.ValorCreditoSpecified = false;
             if (nfseOrig.PrestadorServico != null && nfseOrig.PrestadorServico.Endereco != null)
@@ -1081,7 +1093,7 @@ namespace plugins
                             else if (noNota.LocalName.Equals("Correcao"))
                                 vCorrecao = noNota.InnerText;
                         }
-                        retorno = retorno + "<MensagemRetorno><Codigo>" + vCodigo + "</Codigo><Mensagem>" + vMensagem + "</Mensagem><Correcao>" + vCorrecao + "</Correcao></MensagemRetorno>";
+                        retorno = retorno + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(vCodigo) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(vMensagem) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(vCorrecao) + "</Correcao></MensagemRetorno>";
                         // E221 changes the situation to 2; the last code seen decides.
                         if (vCodigo.Equals("E221"))
                             situacao = "2";

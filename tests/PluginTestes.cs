@@ -148,6 +148,12 @@ namespace tests
             Assert.Equal("3", Valor(resposta, "Situacao"));
             Assert.Equal("E10", Valor(resposta, "Codigo"));
             Assert.Contains("A.1", Valor(resposta, "Mensagem"));
+
+            // Sem a pasta lotes/ a rejeição não é gravada: a resposta é um erro, não o protocolo local
+            Directory.Delete("lotes", true);
+            resposta = Envia();
+            Assert.Empty(Valores(resposta, "Protocolo"));
+            Assert.Equal("9999", Valor(resposta, "Codigo"));
         }
 
         [Fact]
@@ -170,8 +176,11 @@ namespace tests
             nfsetipos.tcDadosServico servico2 = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Servico;
             servico2.ExigibilidadeISS = 4;
             servico2.CodigoMunicipio = 3550308;
+            // O tomador do RPS 1, com endereço no município do serviço, vai sem identificação
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador = null;
             Envia(envio);
             string enviado = Enviado();
+            Assert.Empty(Valores(enviado, "Cpf"));
             Assert.Equal(new[] { "1", "2" }, Valores(enviado, "NaturezaOperacao"));
             Assert.Equal("998877", Valor(enviado, "InscricaoMunicipal"));
             Assert.Empty(Valores(enviado, "RegimeEspecialTributacao"));
