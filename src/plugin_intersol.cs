@@ -434,12 +434,12 @@ namespace plugins
             //Verifica se tem regime especial de tributacao
             string strRegimeEspecial = FunGenericas.BuscaComplementosConfigurador(orig.LoteRps.CpfCnpj.Item, "RegimeEspecialTributacao");
 
-            string strIncentivadorCultural = "";
+            string strChaveConfigurador = "";
             // Only in the "h" environment is the configured key used, replacing the batch's
             // municipal registration.
             if (envio.Ambiente.Equals("h"))
             {
-                strIncentivadorCultural = FunGenericas.BuscaChaveConfigurador(envio);
+                strChaveConfigurador = FunGenericas.BuscaChaveConfigurador(envio);
             }
 
             nfse_intersol_envio_v1.EnviarLoteRpsEnvio nfseEnvio = new nfse_intersol_envio_v1.EnviarLoteRpsEnvio();
@@ -448,8 +448,8 @@ namespace plugins
             nfseEnvio.LoteRps.Id = ""; 
             nfseEnvio.LoteRps.NumeroLote = orig.LoteRps.NumeroLote;
             nfseEnvio.LoteRps.Cnpj = orig.LoteRps.CpfCnpj.Item; //Em outros modelos NÂO existe o elemento CPF
-            if (!strIncentivadorCultural.Equals(""))
-                nfseEnvio.LoteRps.InscricaoMunicipal = strIncentivadorCultural;
+            if (!strChaveConfigurador.Equals(""))
+                nfseEnvio.LoteRps.InscricaoMunicipal = strChaveConfigurador;
             else
                 nfseEnvio.LoteRps.InscricaoMunicipal = orig.LoteRps.InscricaoMunicipal;
 
@@ -1079,19 +1079,19 @@ namespace plugins
                 {
                     for (int i = 0; i < mensagemretorno.Count; i++)
                     {
-                        XmlNode nNotaRetorno = mensagemretorno[i];
+                        XmlNode nMensagemRetorno = mensagemretorno[i];
                         string vCodigo = "";
                         string vMensagem = "";
                         string vCorrecao = "";
                         //Faz montagem do retorno convertido
-                        foreach (XmlNode noNota in nNotaRetorno.ChildNodes)
+                        foreach (XmlNode noCampo in nMensagemRetorno.ChildNodes)
                         {
-                            if (noNota.LocalName.Equals("Codigo"))
-                                vCodigo = noNota.InnerText;
-                            else if (noNota.LocalName.Equals("Mensagem"))
-                                vMensagem = noNota.InnerText;
-                            else if (noNota.LocalName.Equals("Correcao"))
-                                vCorrecao = noNota.InnerText;
+                            if (noCampo.LocalName.Equals("Codigo"))
+                                vCodigo = noCampo.InnerText;
+                            else if (noCampo.LocalName.Equals("Mensagem"))
+                                vMensagem = noCampo.InnerText;
+                            else if (noCampo.LocalName.Equals("Correcao"))
+                                vCorrecao = noCampo.InnerText;
                         }
                         retorno = retorno + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(vCodigo) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(vMensagem) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(vCorrecao) + "</Correcao></MensagemRetorno>";
                         // E221 changes the situation to 2; the last code seen decides.
@@ -1119,27 +1119,27 @@ namespace plugins
             string numero = identificacaoRps[0].ChildNodes[0].InnerText;
             string serie  = identificacaoRps[0].ChildNodes[1].InnerText;
             string tipo = identificacaoRps[0].ChildNodes[2].InnerText;
-            string dataEmissaoReps = dataEmissaoRps[0].InnerText;
-            dataEmissaoReps += "T00:00:00";
+            string vDataEmissaoRps = dataEmissaoRps[0].InnerText;
+            vDataEmissaoRps += "T00:00:00";
             string dataEmissao = "";
             XmlNodeList dataEmis = doc.GetElementsByTagName("DataEmissao", "*");
             // Only the date is taken, and a midnight time is appended; the same value is also used
             // as Competencia.
             dataEmissao = dataEmis[0].InnerText + "T00:00:00";
             XmlNodeList codigo = doc.GetElementsByTagName("CodigoVerificacao", "*");
-            XmlNodeList optanteSucional = doc.GetElementsByTagName("OptanteSimplesNacional", "*");
+            XmlNodeList optanteSimplesNacional = doc.GetElementsByTagName("OptanteSimplesNacional", "*");
             // OptanteSimplesNacional defaults to 2 when the reply lacks it, and IncentivoFiscal is
             // always sent as 2.
             string opt = "2";
-            if (optanteSucional != null && optanteSucional.Count > 0)
+            if (optanteSimplesNacional != null && optanteSimplesNacional.Count > 0)
             {
-                opt = optanteSucional[0].InnerText;
+                opt = optanteSimplesNacional[0].InnerText;
             }
 
             // This static is set here as a side effect and read by the query methods after this
             // call.
             gsNumeroNota = nrNFSe[0].InnerText.Trim();
-            return "<CompNfse><Nfse><InfNfse><Numero>" + nrNFSe[0].InnerText + "</Numero><CodigoVerificacao>" + codigo[0].InnerText +"</CodigoVerificacao><DataEmissao>"+ dataEmissao +"</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + numero + "</Numero><Serie>" + serie + "</Serie><Tipo>" + tipo + "</Tipo></IdentificacaoRps><DataEmissao>" + dataEmissaoReps + "</DataEmissao> <Status>1</Status></Rps><Competencia>" + dataEmissao + "</Competencia><OptanteSimplesNacional>"+opt+"</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
+            return "<CompNfse><Nfse><InfNfse><Numero>" + nrNFSe[0].InnerText + "</Numero><CodigoVerificacao>" + codigo[0].InnerText +"</CodigoVerificacao><DataEmissao>"+ dataEmissao +"</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + numero + "</Numero><Serie>" + serie + "</Serie><Tipo>" + tipo + "</Tipo></IdentificacaoRps><DataEmissao>" + vDataEmissaoRps + "</DataEmissao> <Status>1</Status></Rps><Competencia>" + dataEmissao + "</Competencia><OptanteSimplesNacional>"+opt+"</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
         }
 
 
