@@ -227,10 +227,6 @@ namespace plugins
                 // Grava log do XML a ser enviado para a prefeitura
                 Log.WriteLine("ENVIO convertido\r\n" + xml);
 
-
-                XmlDocument doc = new XmlDocument();
-                doc.LoadXml(xml);
-
                 // Cria varíavel que recebe o retorno do Web Service
                 string xmlretornado;
 
