@@ -13,7 +13,7 @@ using Funcoes;                          // Para as funcoes genericas
 using nfsecomum;
 using nfsetipos;
 
-// classe para certificados
+// Proxy do web service da prefeitura
 using proxy_intersol;
 
 // Includes classes da prefeitura para Recepcionar Lote RPS
@@ -423,7 +423,7 @@ namespace plugins
         }
 
         #region Funcoes Auxiliares
-        /* Função para converter EnviarLoteRpsEnvio according to template
+        /* Função para converter EnviarLoteRpsEnvio conforme o modelo
          */
         private nfse_intersol_envio_v1.EnviarLoteRpsEnvio ConverteEnviarLoteRpsEnvio(nfsetipos.EnviarLoteRpsEnvio orig, BeltaroEnviarLoteRpsEnvio envio)
         {
@@ -709,7 +709,7 @@ namespace plugins
                                     Log.WriteLine("ERRO: Conversão do CEP do Tomador.");
                                 }
 
-                            // Veda inscription municipal só para o mesmo município 
+                            // Envia a inscrição municipal só para o mesmo município
                             if (nfseTomador.IdentificacaoTomador != null && nfseTomador.Endereco.CodigoMunicipio == rpsInfDeclaracaoPrestacao.Servico.CodigoMunicipio)
                                     nfseTomador.IdentificacaoTomador.InscricaoMunicipal = orgTomador.IdentificacaoTomador.InscricaoMunicipal;                                                
 
@@ -732,7 +732,7 @@ namespace plugins
             return nfseEnvio;
         }
 
-        /* Função para converter ConsultarLoteRpsEnvio according to template
+        /* Função para converter ConsultarLoteRpsEnvio conforme o modelo
          */
         public nfse_intersol_consultarloterps_v1.ConsultarLoteRpsEnvio ConverteConsultarLoteRpsEnvio(nfsetipos.ConsultarLoteRpsEnvio orig)
         {
@@ -744,7 +744,7 @@ namespace plugins
             return nfseConsLote;
         }
 
-        /* Função para converter ConsultarNfseRpsEnvio according to template
+        /* Função para converter ConsultarNfseRpsEnvio conforme o modelo
          */
         public nfse_intersol_nfserps_v1.ConsultarNfseRpsEnvio ConverteConsultarNfseRpsEnvio(nfsetipos.ConsultarNfseRpsEnvio orig)
         {
@@ -762,7 +762,7 @@ namespace plugins
             return nfseConsNfsRps;
         }
 
-        /* Função para converter ConsultarNfseEnvio according to template
+        /* Função para converter ConsultarNfseEnvio conforme o modelo
          */
         public nfse_intersol_nfs_v1.ConsultarNfseEnvio ConverteConsultarNfseEnvio(nfsetipos.ConsultarNfseFaixaEnvio orig)
         {
@@ -793,7 +793,7 @@ namespace plugins
             return envioCanc;
         }
 
-        /* Função para converter ConsultarNfse according to template
+        /* Função para converter ConsultarNfse conforme o modelo
          */
         private void ConverteNfse(nfse_intersol.tcInfNfse nfseOrig, nfsetipos.tcInfNfse nfseDest)
         {
