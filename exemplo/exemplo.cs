@@ -23,9 +23,9 @@ namespace exemplo
             }
             if (args[0] == "urls")
             {
-                string homologacao = "";
-                plugin.RetornaURLs(ref resposta, ref homologacao);
-                Console.WriteLine("producao: " + resposta + "\nhomologacao: " + homologacao);
+                string producao = "", homologacao = "";
+                plugin.RetornaURLs(ref producao, ref homologacao);
+                Console.WriteLine("producao: " + producao + "\nhomologacao: " + homologacao);
                 return 0;
             }
             // O plug-in grava em lotes/ o lote rejeitado
